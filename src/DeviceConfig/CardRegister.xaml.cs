@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Newtonsoft.Json;
+using TcpServer;
+
+namespace DigitalTools.DeviceConfig
+{
+    /// <summary>
+    /// CardRegister.xaml 的交互逻辑
+    /// </summary>
+    public partial class CardRegister : Window
+    {
+        public MySession gTcpClient;
+        public CardRegister(MySession TcpClient)
+        {
+            InitializeComponent();
+            gTcpClient = TcpClient;
+        }
+
+        private void RegisterCard()
+        {
+            if (RoomNo_TextBox.Text.Length == 0 || CardNo_TextBox.Text.Length == 0) return;
+
+            //每次处理时都要清空提示
+            Result_Label.Content = "";
+
+            Dictionary<string, UInt32> ParamDictionary = new Dictionary<string, UInt32>();
+            //add
+            ParamDictionary.Add("RoomNo", Convert.ToUInt32(RoomNo_TextBox.Text));
+            ParamDictionary.Add("CardNo", Convert.ToUInt32(CardNo_TextBox.Text));
+
+            string service = JsonConvert.SerializeObject(ParamDictionary);
+            Console.WriteLine(service);
+            //json -> byte
+            byte[] DownTmpBuf = new byte[service.Length + 1];
+            Encoding.ASCII.GetBytes(service).CopyTo(DownTmpBuf, 0);
+            gTcpClient.Send(55, DownTmpBuf, DownTmpBuf.Length);
+
+            CardNo_TextBox.Text = "";
+            CardNo_TextBox.Focus();
+        }
+        private void txtCount_TextChanged(object sender, TextCompositionEventArgs e)
+        {
+            e.Handled = new System.Text.RegularExpressions.Regex("[^0-9]+").IsMatch(e.Text);
+            //转换成数字  
+            if (!e.Handled)
+            {
+                TextBox txt = sender as TextBox;
+                try
+                {
+                    Convert.ToUInt32(txt.Text + e.Text);
+                }
+                catch
+                {
+                    e.Handled = true;
+                }
+            }
+            if (CardNo_TextBox.IsSelectionActive)
+            {
+                if (e.Text.Equals("\r"))
+                    RegisterCard();
+            }
+        }
+        private void CardNoInput(object sender, TextCompositionEventArgs e)
+        {
+            if (CardNo_TextBox.IsSelectionActive==false) return;
+            if (e.Text.Equals("\r"))
+            {
+                RegisterCard();
+            } 
+        }        
+
+        private void Register_Button_Click(object sender, RoutedEventArgs e)
+        {
+            RegisterCard();
+        }
+    }
+}
