@@ -218,7 +218,7 @@ namespace DigitalTools
             temp[4 + Length + 1] = XORVerification(temp, 5 + Length);
             temp[4 + Length + 2] = (byte)(0x03);
 
-            int Result = gCommucation.SendByGroup(LocalSelectIP, temp, 6 + Length + 1);
+            gCommucation.SendByGroup(LocalSelectIP, temp, Length);
         }
 
         public static void SendByUDPSocket(byte Order, byte[] DataBuf, int Length, IPEndPoint mIPEndPoint)
@@ -238,7 +238,7 @@ namespace DigitalTools
 
             temp[4 + Length + 1] = XORVerification(temp, 5 + Length);
             temp[4 + Length + 2] = (byte)(0x03);
-            int Result = gCommucation.SendByUDP(LocalSelectIP, temp, 6 + Length + 1,mIPEndPoint);
+            gCommucation.SendByUDP(LocalSelectIP, temp, Length,mIPEndPoint);
         }
 
 
@@ -427,7 +427,7 @@ namespace DigitalTools
                 {
                     gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[i].MyEndPoint, out session);
                     if (session!=null)
-                        session.Send((byte)UPGRADE_KEY.DIGITAL_CMD_DEVICE_FWUPG, Send_Str, (LocalIP_Combox.Text.Length + 1 + 5));
+                        session.Send((byte)EnumToolsOrder.ToolsBurnFirmware, Send_Str, (LocalIP_Combox.Text.Length + 1 + 5));
                 }
                 Uboot_check.IsChecked = false;
                 Kernel_check.IsChecked = false;
@@ -464,7 +464,7 @@ namespace DigitalTools
 
             local_ip.CopyTo(tmpbuf, 0);
             tmpbuf[num + 1] = 0;
-            SendByGroupSocket((byte)UPGRADE_KEY.DIGITAL_CMD_GET_DEVICE, tmpbuf, (num + 1));
+            SendByGroupSocket((byte)EnumToolsOrder.ToolsConnectDevice, tmpbuf, (num + 1));
 
         }
 
@@ -484,7 +484,7 @@ namespace DigitalTools
                     byte[] data_byte = new byte[2];
                     gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[cnt].MyEndPoint, out session);
                     if (session != null)
-                        session.Send((byte)UPGRADE_KEY.DIGITAL_CMD_TEST_UPDATE, data_byte, 2);
+                        session.Send((byte)EnumToolsOrder.ToolsToggleLed, data_byte, 2);
                 }
             }
         }
@@ -538,7 +538,7 @@ namespace DigitalTools
                 MySession session;
                 gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[DeviceList.SelectedIndex].MyEndPoint, out session);
                 if (session!=null)
-                    session.Send((byte)UPGRADE_KEY.DIGITAL_CMD_DEVICE_FWUPG, Send_Str, (LocalIP_Combox.Text.Length + 1 + 5));
+                    session.Send((byte)EnumToolsOrder.ToolsBurnFirmware, Send_Str, (LocalIP_Combox.Text.Length + 1 + 5));
             }
             else
             {
@@ -657,13 +657,13 @@ namespace DigitalTools
                 if (session != null)
                 {
                     byte[] DataBuf = new byte[1];
-                    session.Send((byte)TCP_CONFIG.START_SD_CARD_READ_DATA, DataBuf, 1);
+                    session.Send((byte)EnumToolsOrder.ToolsSDBrowserStart, DataBuf, 1);
                     System.Threading.Thread.Sleep(300);
                     SDCardBrowser w = new SDCardBrowser(session, gDeviceListManage[cnt].IP);
                     w.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
                     w.Owner = this;
                     w.ShowDialog();
-                    session.Send((byte)TCP_CONFIG.STOP_SD_CARD_READ_DATA, DataBuf, 1);
+                    session.Send((byte)EnumToolsOrder.ToolsSDBrowserStop, DataBuf, 1);
                 }
             }
 
@@ -707,7 +707,7 @@ namespace DigitalTools
                     DigitalTools.DeviceConfig.IPConfig w = new DigitalTools.DeviceConfig.IPConfig(session);
                     w.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
                     gCommucation.gTcpServer.CustomerConfigEvent = new TcpServer.CustomerConfigDelegate(w.ComTaskEventCallBack);
-                    w.MainWindowEvent = new DigitalTools.DeviceConfig.IPConfig.MainWindowDelegate(MainWindowEventCallBack);
+                    w.MainWindowEvent += new DigitalTools.DeviceConfig.IPConfig.MainWindowDelegate(MainWindowEventCallBack);
                     w.Owner = this;
                     w.ShowDialog();
 

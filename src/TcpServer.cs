@@ -138,7 +138,7 @@ namespace DigitalTools
         {
             byte[] Str = new byte[32];
             int i = 0, PreI = 0, CmdLength = 0;
-            if (MainWindow.CheckDataIntegrity(buf) != 0)
+            if (MainWindow.gCommucation.CheckDataIntegrity(buf) != 0)
                 return;
             switch (buf[2])
             {

@@ -8,7 +8,7 @@ using System.Windows.Documents;
 using System.ComponentModel;
 using System.IO;
 using Newtonsoft.Json;
-using TcpServer;
+using static DigitalTools.TcpServer;
 using System.Net;
 using System.Net.Sockets;
 using System.Data;
@@ -70,6 +70,50 @@ namespace DigitalTools.DeviceConfig
             //向设备发送获取数据的请求
             byte[] TmpBuf = new byte[sizeof(byte)];
             gTcpClient.Send(53, TmpBuf, 1);
+        }
+        /// <summary>
+        /// The device's answers, on the connection's thread.
+        /// </summary>
+        public void ComTaskEventCallBack(byte Order, byte[] DataBuf)
+        {
+            int Length = (DataBuf[3] << 8) | DataBuf[4];
+            switch (Order)
+            {
+                case (byte)EnumToolsOrder.ToolsGetCardDataBaseFeedback:
+                    byte[] CardDB = new byte[Length];
+                    Array.Copy(DataBuf, 5, CardDB, 0, Length);
+                    this.Dispatcher.Invoke(new Action(delegate
+                    {
+                        File.WriteAllBytes(DeviceCardDBString, CardDB);
+                        HandleGetCardDBFeedback();
+                    }));
+                    break;
+                case (byte)EnumToolsOrder.ToolsRegisterCardFeedback:
+                    if (ComEventFeedback != null)
+                        ComEventFeedback(Order, DataBuf);
+                    Dictionary<string, UInt32> Result = JsonConvert.DeserializeObject<Dictionary<string, UInt32>>(Encoding.ASCII.GetString(DataBuf, 5, Length).TrimEnd('\0'));
+                    if (Result["Result"] == 0)
+                        this.Dispatcher.Invoke(new Action(delegate
+                        {
+                            AddCardToDatabase(Result["RoomNo"], Result["CardNo"]);
+                            HandleGetCardDBFeedback();
+                        }));
+                    break;
+                case (byte)EnumToolsOrder.ToolsDeleteCardFeedback:
+                    //与DelCardList相同: 每张卡4字节
+                    List<uint> DelList = new List<uint>();
+                    for (int i = 0; i + 4 <= Length; i += 4)
+                        DelList.Add(BitConverter.ToUInt32(DataBuf, 5 + i));
+                    this.Dispatcher.Invoke(new Action(delegate
+                    {
+                        DelCardToDatabase(DelList);
+                        HandleGetCardDBFeedback();
+                    }));
+                    break;
+                case (byte)EnumToolsOrder.ToolsDownloadCardFeedback:
+                    GetCardInfoDatabase();
+                    break;
+            }
         }
         //获取到了数据库文件
         public void HandleGetCardDBFeedback()
@@ -154,6 +198,7 @@ namespace DigitalTools.DeviceConfig
             //回调函数成员赋值
             ComEventFeedback = new CustomerConfigDelegate(CardReg.ComTaskEventCallBack);
             CardReg.ShowDialog();
+            ComEventFeedback = null;
         }
 
         private void Delete_Button_Click(object sender, RoutedEventArgs e)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json;
-using TcpServer;
 
 namespace DigitalTools.DeviceConfig
 {
@@ -42,6 +41,21 @@ namespace DigitalTools.DeviceConfig
 
             CardNo_TextBox.Text = "";
             CardNo_TextBox.Focus();
+        }
+        /// <summary>
+        /// ToolsRegisterCardFeedback, handed on by CardManage on the connection's thread.
+        /// </summary>
+        public void ComTaskEventCallBack(byte Order, byte[] DataBuf)
+        {
+            string Json = Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+            Dictionary<string, UInt32> Result = JsonConvert.DeserializeObject<Dictionary<string, UInt32>>(Json);
+            this.Dispatcher.Invoke(new Action(delegate
+            {
+                if (Result["Result"] == 0)
+                    Result_Label.Content = "Card " + Result["CardNo"] + " registered to room " + Result["RoomNo"];
+                else
+                    Result_Label.Content = "Card " + Result["CardNo"] + " is already registered";
+            }));
         }
         private void txtCount_TextChanged(object sender, TextCompositionEventArgs e)
         {

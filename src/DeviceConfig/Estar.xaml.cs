@@ -302,8 +302,7 @@ namespace DigitalTools.DeviceConfig
         {
             try
             {
-                // Throws if the port was never opened; the empty catch then hides the message.
-                if (!Serial.IsOpen)
+                if (Serial == null || !Serial.IsOpen)
                 {
                     MessageBoxResult ShowRes11 = System.Windows.MessageBox.Show("Please open the serial port", "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                     return;

@@ -35,6 +35,26 @@ namespace DigitalTools.DeviceConfig
             gTcpClient.Send((byte)EnumToolsOrder.ToolsGetNetInfo, BytesNull, 1);
         }
 
+        /// <summary>
+        /// The device's answers, on the connection's thread.
+        /// </summary>
+        public void ComTaskEventCallBack(byte Order, byte[] DataBuf)
+        {
+            if (Order != (byte)EnumToolsOrder.ToolsGetNetInfoFeedback)
+                return;
+            string Json = Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+            Dictionary<string, string> NetInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(Json);
+            this.Dispatcher.Invoke(new Action(delegate
+            {
+                IP_TextBox.Text = NetInfo["IP"];
+                Netmask_TextBox.Text = NetInfo["Netmask"];
+                GateWay_TextBox.Text = NetInfo["Gateway"];
+                DNS_TextBox.Text = NetInfo["DNS"];
+                DHCP_CheckBox.IsChecked = NetInfo["DHCP"] == "true";
+                DHCP_CheckBox_Click(DHCP_CheckBox, null);
+            }));
+        }
+
         private void DHCP_CheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox checkBox = sender as CheckBox;
