@@ -132,10 +132,19 @@ public static class Program
                 buffer.AddRange(chunk.Take(n));
                 byte[] frame;
                 while ((frame = Frames.Take(buffer)) != null)
-                    Handle(client, frame[2], Frames.Payload(frame));
+                {
+                    try
+                    {
+                        Handle(client, frame[2], Frames.Payload(frame));
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"order {frame[2]} failed: {e.Message}");
+                    }
+                }
             }
         }
-        catch (Exception e) when (e is IOException or ObjectDisposedException or SocketException)
+        catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
         {
         }
         Console.WriteLine("connection closed; waiting for the next discovery");
@@ -210,13 +219,8 @@ public static class Program
                     State.Net[key] = net[key];
                 State.Save();
                 Console.WriteLine($"network settings stored: {string.Join(", ", State.Net)}");
-                try
-                {
-                    Send(client, Orders.SetNetInfoFeedback, [0]);
-                }
-                catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
-                {
-                }
+                // The program closes its connections as it sends this order: the reply may find none.
+                Send(client, Orders.SetNetInfoFeedback, [0]);
                 break;
         }
     }

@@ -12,7 +12,7 @@ namespace DigitalTools.Tests
         static readonly Commucation gCommucation = new Commucation();
 
         [Fact]
-        public void SessionSendWritesOneFrameThatCheckDataIntegrityAccepts()
+        public void SessionSendsOneFrameThatCheckDataIntegrityAcceptsAndKnowsThePeersAddress()
         {
             TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
             Listener.Start();
@@ -22,9 +22,11 @@ namespace DigitalTools.Tests
                 MySession Session = new MySession();
                 Session.TcpSocket = Listener.AcceptSocket();
                 Listener.Stop();
-                byte[] Payload = Encoding.ASCII.GetBytes("{\"RoomNo\":12,\"CardNo\":3456}\0");
+                Assert.Equal("127.0.0.1", Session.GetIp());
+                // [uboot][kernel][rootfs] PC-IP \0 [app][key]
+                byte[] Payload = new byte[] { 1, 0, 1 }.Concat(Encoding.ASCII.GetBytes("127.0.0.1\0")).Concat(new byte[] { 1, 1 }).ToArray();
 
-                Session.Send((byte)EnumToolsOrder.ToolsRegisterCard, Payload, Payload.Length);
+                Session.Send((byte)EnumToolsOrder.ToolsBurnFirmware, Payload, Payload.Length);
                 Session.Close();
 
                 byte[] Frame = new byte[Payload.Length + 7];
@@ -38,24 +40,8 @@ namespace DigitalTools.Tests
                 }
                 Assert.Equal(0, Stream.Read(new byte[1], 0, 1));
                 Assert.Equal(0, gCommucation.CheckDataIntegrity(Frame));
-                Assert.Equal(55, Frame[2]);
+                Assert.Equal(8, Frame[2]);
                 Assert.Equal(Payload, Frame.Skip(5).Take(Payload.Length).ToArray());
-            }
-        }
-
-        [Fact]
-        public void GetIpGivesThePeersAddressWithoutThePort()
-        {
-            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
-            Listener.Start();
-            using (TcpClient Device = new TcpClient())
-            {
-                Device.Connect(IPAddress.Loopback, ((IPEndPoint)Listener.LocalEndpoint).Port);
-                MySession Session = new MySession();
-                Session.TcpSocket = Listener.AcceptSocket();
-                Listener.Stop();
-                Assert.Equal("127.0.0.1", Session.GetIp());
-                Session.Close();
             }
         }
 
