@@ -34,31 +34,20 @@ class DeviceState
     };
     public Dictionary<string, string> Net { get; set; } = new();
 
-    public DeviceState()
-    {
-    }
-
-    public DeviceState(string folder)
+    public static DeviceState Load(string folder)
     {
         string file = Path.Combine(folder, "state.json");
-        DeviceState saved = File.Exists(file) ? JsonSerializer.Deserialize<DeviceState>(File.ReadAllText(file)) : this;
-        Type = saved.Type;
-        Uuid = saved.Uuid;
-        FwVersion = saved.FwVersion;
-        Mac = saved.Mac;
-        Led = saved.Led;
-        EnabledItems = saved.EnabledItems;
-        Items = saved.Items;
-        Net = saved.Net;
-        Folder = Path.GetFullPath(folder);
-        Directory.CreateDirectory(FirmwareFolder);
-        if (!Directory.Exists(SdFolder))
+        DeviceState state = File.Exists(file) ? JsonSerializer.Deserialize<DeviceState>(File.ReadAllText(file)) : new DeviceState();
+        state.Folder = Path.GetFullPath(folder);
+        Directory.CreateDirectory(state.FirmwareFolder);
+        if (!Directory.Exists(state.SdFolder))
         {
-            Directory.CreateDirectory(Path.Combine(SdFolder, "DCIM"));
-            File.WriteAllText(Path.Combine(SdFolder, "DCIM", "readme.txt"), "SD card of the stand-in device\n");
+            Directory.CreateDirectory(Path.Combine(state.SdFolder, "DCIM"));
+            File.WriteAllText(Path.Combine(state.SdFolder, "DCIM", "readme.txt"), "SD card of the stand-in device\n");
         }
-        Cards = new CardDatabase(Path.Combine(Folder, "card.db"));
-        Save();
+        state.Cards = new CardDatabase(Path.Combine(state.Folder, "card.db"));
+        state.Save();
+        return state;
     }
 
     public void Save()

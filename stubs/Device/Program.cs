@@ -30,7 +30,7 @@ public static class Program
             Console.Error.WriteLine("usage: Device <state folder> [--serial <port> <image>]");
             return 2;
         }
-        State = new DeviceState(args[0]);
+        State = DeviceState.Load(args[0]);
         if (args.Length == 4)
         {
             SerialBoard.Run(args[2], args[3], State.Folder);
