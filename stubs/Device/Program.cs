@@ -73,7 +73,7 @@ public static class Program
                 lock (ConnectionLock)
                 {
                     // The same discovery also comes by the other route: answer it once.
-                    if (pcIp == LastDiscovery && DateTime.Now - LastDiscoveryTime < TimeSpan.FromSeconds(2))
+                    if (pcIp == LastDiscovery && DateTime.Now - LastDiscoveryTime < TimeSpan.FromSeconds(1))
                         continue;
                     LastDiscovery = pcIp;
                     LastDiscoveryTime = DateTime.Now;
@@ -109,13 +109,14 @@ public static class Program
         new Thread(() => Receive(client)) { IsBackground = true }.Start();
     }
 
-    /// <summary>One frame at a time, with a pause before the next, as TcpServer takes one frame per read.</summary>
+    /// <summary>One frame at a time, each written 100 ms after the one before it or the order it answers,
+    /// as TcpServer takes one frame per read and a dialog starts taking replies only once it is shown.</summary>
     static void Send(TcpClient client, byte order, byte[] payload)
     {
         lock (client)
         {
-            client.GetStream().Write(Frames.Build(order, payload));
             Thread.Sleep(100);
+            client.GetStream().Write(Frames.Build(order, payload));
         }
     }
 
