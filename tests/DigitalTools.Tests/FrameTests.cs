@@ -45,36 +45,23 @@ namespace DigitalTools.Tests
             }
         }
 
-        static byte[] Frame(byte Order, params byte[] Payload)
-        {
-            byte[] Buf = new byte[Payload.Length + 7];
-            Buf[0] = 0xFE;
-            Buf[1] = 0x3C;
-            Buf[2] = Order;
-            Buf[4] = (byte)Payload.Length;
-            Payload.CopyTo(Buf, 5);
-            for (int i = 0; i < Payload.Length + 5; i++)
-                Buf[Payload.Length + 5] ^= Buf[i];
-            Buf[Payload.Length + 6] = 0x03;
-            return Buf;
-        }
-
         [Fact]
         public void CheckDataIntegrityRefusesBrokenFrames()
         {
-            byte[] Good = Frame(64, 0);
+            // ToolsSetNetInfoFeedback with the one byte 0: FE^3C^40^00^01^00 = 83
+            byte[] Good = { 0xFE, 0x3C, 64, 0, 1, 0, 0x83, 0x03 };
             Assert.Equal(0, gCommucation.CheckDataIntegrity(Good));
 
-            byte[] WrongHead = Frame(64, 0);
+            byte[] WrongHead = (byte[])Good.Clone();
             WrongHead[0] = 0xFF;
-            byte[] WrongSecondHead = Frame(64, 0);
+            byte[] WrongSecondHead = (byte[])Good.Clone();
             WrongSecondHead[1] = 0x3D;
-            byte[] WrongEnd = Frame(64, 0);
+            byte[] WrongEnd = (byte[])Good.Clone();
             WrongEnd[7] = 0x04;
-            byte[] WrongSum = Frame(64, 0);
+            byte[] WrongSum = (byte[])Good.Clone();
             WrongSum[6] ^= 0x01;
             byte[] CutShort = Good.Take(Good.Length - 1).ToArray();
-            byte[] LengthPastEnd = Frame(64, 0);
+            byte[] LengthPastEnd = (byte[])Good.Clone();
             LengthPastEnd[4] = 200;
 
             Assert.Equal(-1, gCommucation.CheckDataIntegrity(WrongHead));
