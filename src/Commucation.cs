@@ -90,6 +90,13 @@ namespace DigitalTools
                 return -1;
             return 0;
         }
+        /// <summary>
+        /// The payload of a checked frame as ASCII text without its closing 0 byte, as the dialogs get their JSON.
+        /// </summary>
+        public static string PayloadText(byte[] DataBuf)
+        {
+            return System.Text.Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+        }
         // 路由添加
         public void RouteInit()
         {

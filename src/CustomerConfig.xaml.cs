@@ -61,7 +61,7 @@ namespace DigitalTools
             switch (Order)
             {
                 case (byte)EnumToolsOrder.ToolsGetCustomerConfigFeedback:
-                    string Json = Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+                    string Json = Commucation.PayloadText(DataBuf);
                     Dictionary<string, string> Items = JsonConvert.DeserializeObject<Dictionary<string, string>>(Json);
                     this.Dispatcher.Invoke(new Action(delegate
                     {

@@ -91,7 +91,7 @@ namespace DigitalTools.DeviceConfig
                 case (byte)EnumToolsOrder.ToolsRegisterCardFeedback:
                     if (ComEventFeedback != null)
                         ComEventFeedback(Order, DataBuf);
-                    Dictionary<string, UInt32> Result = JsonConvert.DeserializeObject<Dictionary<string, UInt32>>(Encoding.ASCII.GetString(DataBuf, 5, Length).TrimEnd('\0'));
+                    Dictionary<string, UInt32> Result = JsonConvert.DeserializeObject<Dictionary<string, UInt32>>(Commucation.PayloadText(DataBuf));
                     if (Result["Result"] == 0)
                         this.Dispatcher.Invoke(new Action(delegate
                         {

@@ -47,7 +47,7 @@ namespace DigitalTools.DeviceConfig
         /// </summary>
         public void ComTaskEventCallBack(byte Order, byte[] DataBuf)
         {
-            string Json = Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+            string Json = Commucation.PayloadText(DataBuf);
             Dictionary<string, UInt32> Result = JsonConvert.DeserializeObject<Dictionary<string, UInt32>>(Json);
             this.Dispatcher.Invoke(new Action(delegate
             {

@@ -42,7 +42,7 @@ namespace DigitalTools.DeviceConfig
         {
             if (Order != (byte)EnumToolsOrder.ToolsGetNetInfoFeedback)
                 return;
-            string Json = Encoding.ASCII.GetString(DataBuf, 5, (DataBuf[3] << 8) | DataBuf[4]).TrimEnd('\0');
+            string Json = Commucation.PayloadText(DataBuf);
             Dictionary<string, string> NetInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(Json);
             this.Dispatcher.Invoke(new Action(delegate
             {
