@@ -39,6 +39,7 @@ namespace DigitalTools
                 }
                 catch (Exception ex)
                 {
+                    ServerSocket.Close();
                     return false;
                 }
 
@@ -114,18 +115,24 @@ namespace DigitalTools
                     MyDevice.IP = ((IPEndPoint)sokConnection.RemoteEndPoint).Address.ToString();
                     MyDevice.MyEndPoint = sokConnection.RemoteEndPoint.ToString();
                     MyDevice.BurnStatus = 4;
-                    MainWindow.gDeviceListManage.Add(MyDevice);
+                    lock (dic_ClientSocket)
+                        MainWindow.gDeviceListManage.Add(MyDevice);
 
 
                     // 创建一个通信线程
                     Thread receiveThread = new Thread(ReceiveData);
                     receiveThread.IsBackground = true;
-                    receiveThread.Start(MyClient);
 
-                    // 将新建的线程 添加 到线程的集合中去。
-                    dic_ClientThread.Add(IP, receiveThread);
-                    // 将新建的 Socket 添加到 socket的集合中去
-                    dic_ClientSocket.Add(IP, MyClient);
+                    // 先登记再启动线程，连接立即断开时线程的清理才能找到这两项
+                    lock (dic_ClientSocket)
+                    {
+                        // 将新建的线程 添加 到线程的集合中去。
+                        lock (dic_ClientThread)
+                            dic_ClientThread.Add(IP, receiveThread);
+                        // 将新建的 Socket 添加到 socket的集合中去
+                        dic_ClientSocket.Add(IP, MyClient);
+                    }
+                    receiveThread.Start(MyClient);
                 }
                 catch
                 {
@@ -335,6 +342,8 @@ namespace DigitalTools
         {
             MySession socketWrapper = sokConnectionparn as MySession;
             Socket sokClient = socketWrapper.TcpSocket;
+            // 一次接收可能只有半帧或含多帧，尚未成帧的字节留待下次接收
+            List<byte> Pending = new List<byte>();
             socketWrapper.Flag_Receive = true;
             while (socketWrapper.Flag_Receive)
             {
@@ -347,24 +356,35 @@ namespace DigitalTools
                     try
                     {
                         length = sokClient.Receive(arrMsgRec); // 接收数据，并返回数据的长度
+                        // 对方正常关闭连接时返回 0，与连接出错一样清理
+                        if (length == 0)
+                            throw new SocketException((int)SocketError.ConnectionReset);
                     }
                     catch (Exception e)
                     {
                         socketWrapper.Flag_Receive = false;
 
                         String remoteIp = sokClient.RemoteEndPoint.ToString();
-                        MySession value = dic_ClientSocket[remoteIp];
-                        value.Flag_Receive = false;
-                        dic_ClientSocket.Remove(remoteIp);
-
-                        Thread remoteThread = dic_ClientThread[remoteIp];
-                        dic_ClientThread.Remove(remoteIp);
-
-                        for (int i = 0; i < MainWindow.gDeviceListManage.Count; i++)
+                        sokClient.Close();
+                        Thread remoteThread;
+                        lock (dic_ClientSocket)
                         {
-                            if (remoteIp.Equals(MainWindow.gDeviceListManage[i].MyEndPoint))
+                            MySession value = dic_ClientSocket[remoteIp];
+                            value.Flag_Receive = false;
+                            dic_ClientSocket.Remove(remoteIp);
+
+                            lock (dic_ClientThread)
                             {
-                                MainWindow.gDeviceListManage.RemoveAt(i);
+                                remoteThread = dic_ClientThread[remoteIp];
+                                dic_ClientThread.Remove(remoteIp);
+                            }
+
+                            for (int i = 0; i < MainWindow.gDeviceListManage.Count; i++)
+                            {
+                                if (remoteIp.Equals(MainWindow.gDeviceListManage[i].MyEndPoint))
+                                {
+                                    MainWindow.gDeviceListManage.RemoveAt(i);
+                                }
                             }
                         }
                         socketWrapper = null;
@@ -378,8 +398,23 @@ namespace DigitalTools
                     {
                         byte[] arrMsgReceive = new byte[length]; // 创建一个新的字节数组，长度和length一致，用于存储接收到的准确数据
                         Array.Copy(arrMsgRec, arrMsgReceive, length); // 将接受到的数据 copy 到 arrMsgReceive 字节数组中
+                        Pending.AddRange(arrMsgReceive);
 
-                        HandleTCPMsg(arrMsgReceive, socketWrapper);
+                        // 按帧头中的长度逐一取出完整的帧处理，帧头之前的杂字节丢弃
+                        while (Pending.Count >= 5)
+                        {
+                            if (Pending[0] != 0xFE || Pending[1] != 0x3C)
+                            {
+                                Pending.RemoveAt(0);
+                                continue;
+                            }
+                            int FrameLength = ((Pending[3] << 8) | Pending[4]) + 7;
+                            if (Pending.Count < FrameLength)
+                                break;
+                            arrMsgReceive = Pending.GetRange(0, FrameLength).ToArray();
+                            Pending.RemoveRange(0, FrameLength);
+                            HandleTCPMsg(arrMsgReceive, socketWrapper);
+                        }
                     }
                 }
                 catch (Exception ex)

@@ -110,7 +110,7 @@ public static class Program
     }
 
     /// <summary>One frame at a time, each written 100 ms after the one before it or the order it answers,
-    /// as TcpServer takes one frame per read and a dialog starts taking replies only once it is shown.</summary>
+    /// as a dialog starts taking replies only once it is shown.</summary>
     static void Send(TcpClient client, byte order, byte[] payload)
     {
         lock (client)
