@@ -142,8 +142,10 @@ namespace DigitalTools.DeviceConfig
                 reader.Close();
                 m_dbConnection.Close();
             }
-            catch
+            catch (Exception ex)
             {
+                m_dbConnection.Close();
+                MessageBox.Show("Read card database fail: " + ex.Message);
             }
         }
         /// <summary>
@@ -183,9 +185,10 @@ namespace DigitalTools.DeviceConfig
                 }
                 trans.Commit();
             }
-            catch
+            catch (Exception ex)
             {
                 trans.Rollback();
+                MessageBox.Show("Delete cards from the card list fail: " + ex.Message);
             }
             m_dbConnection.Close();
         }
@@ -266,21 +269,23 @@ namespace DigitalTools.DeviceConfig
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Save fail: " + ex.Message);
                 return;
             }
         }
         private bool CheckCardDBFile(string FileName)
         {
             //连接数据库
+            SQLiteDataReader reader = null;
             try
             {
                 m_dbConnection = new SQLiteConnection("Data Source=" + FileName + "; Version=3;"); //读取硬盘上的Database库
                 m_dbConnection.Open();
                 string query = "select * from " + CardDBTableString + " order by room desc";
                 SQLiteCommand command = new SQLiteCommand(query, m_dbConnection);
-                SQLiteDataReader reader = command.ExecuteReader();
+                reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     UInt32 TmpCard = Convert.ToUInt32(reader["card"].ToString());//这里要尝试是否是合法的
@@ -290,6 +295,10 @@ namespace DigitalTools.DeviceConfig
             }
             catch (Exception)
             {
+                //不合法时也要关闭, 否则所选文件一直被占用
+                if (reader != null)
+                    reader.Close();
+                m_dbConnection.Close();
                 return false;
             }
             return true;
@@ -348,8 +357,9 @@ namespace DigitalTools.DeviceConfig
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Download fail: " + ex.Message);
                 return;
             }
         }

@@ -27,10 +27,18 @@ namespace DigitalTools.DeviceConfig
             //每次处理时都要清空提示
             Result_Label.Content = "";
 
+            //粘贴或中间插入的内容可能不是 0..4294967295 的数字
+            UInt32 RoomNo, CardNo;
+            if (!UInt32.TryParse(RoomNo_TextBox.Text, out RoomNo) || !UInt32.TryParse(CardNo_TextBox.Text, out CardNo))
+            {
+                Result_Label.Content = "Room and card numbers must be numbers from 0 to 4294967295";
+                return;
+            }
+
             Dictionary<string, UInt32> ParamDictionary = new Dictionary<string, UInt32>();
             //add
-            ParamDictionary.Add("RoomNo", Convert.ToUInt32(RoomNo_TextBox.Text));
-            ParamDictionary.Add("CardNo", Convert.ToUInt32(CardNo_TextBox.Text));
+            ParamDictionary.Add("RoomNo", RoomNo);
+            ParamDictionary.Add("CardNo", CardNo);
 
             string service = JsonConvert.SerializeObject(ParamDictionary);
             Console.WriteLine(service);

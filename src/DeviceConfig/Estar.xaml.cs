@@ -76,6 +76,8 @@ namespace DigitalTools.DeviceConfig
                 }
                 catch (Exception ex)
                 {
+                    // 没打开的端口不保留，下次点击重新打开
+                    Serial = null;
                     MessageBoxResult result = System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                 }
             }
@@ -85,7 +87,7 @@ namespace DigitalTools.DeviceConfig
                 {
                     Serial.Close();
                     // Dropping the reference lets the next click open a fresh port; the old reader
-                    // thread exits when its read fails.
+                    // thread keeps its own reference to the closed port and exits when its read fails.
                     Serial = null;
                     OpenCom_Button.Content = "Open com port";
                 }
@@ -101,16 +103,12 @@ namespace DigitalTools.DeviceConfig
             var Log = new EstarLogClass();
             Log.Log = msg;
             Console.Write(msg);
-            // Collection changes must happen on the UI dispatcher, so the add is posted there from
-            // a pool thread.
-            ThreadPool.QueueUserWorkItem(delegate
+            // Collection changes must happen on the UI dispatcher, so the add is posted there; the
+            // dispatcher runs posts in the order they were made.
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(delegate
             {
-                SynchronizationContext.SetSynchronizationContext(new System.Windows.Threading.DispatcherSynchronizationContext(System.Windows.Application.Current.Dispatcher));
-                SynchronizationContext.Current.Post(pl =>
-                {
-                    EstarViewModel.gMessageList.Add(Log);
-                }, null);
-            });
+                EstarViewModel.gMessageList.Add(Log);
+            }));
         }
 
         /// <summary>
@@ -121,24 +119,24 @@ namespace DigitalTools.DeviceConfig
             var Log = new EstarLogClass();
             Log.Log = msg;
             Console.Write(msg);
-            ThreadPool.QueueUserWorkItem(delegate
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(delegate
             {
-                SynchronizationContext.SetSynchronizationContext(new System.Windows.Threading.DispatcherSynchronizationContext(System.Windows.Application.Current.Dispatcher));
-                SynchronizationContext.Current.Post(pl =>
-                {
-                    if (EstarViewModel.gMessageList.Count > 0)
-                        EstarViewModel.gMessageList[EstarViewModel.gMessageList.Count - 1] = Log;
-                }, null);
-            });
+                if (EstarViewModel.gMessageList.Count > 0)
+                    EstarViewModel.gMessageList[EstarViewModel.gMessageList.Count - 1] = Log;
+            }));
         }
 
         private void ReadPort()
         {
             string OldLine = "";
             string OldLine1 = "";
+            // 用打开时的端口，关闭后再打开的新端口由新的线程读取
+            SerialPort Port = Serial;
+            // 块模式下一次读到的最后一段还没有换行，留到下次读取时接上
+            string PartLine = "";
             try
             {
-                while (Serial.IsOpen)
+                while (Port.IsOpen)
                 {
                     string ReadData = " ";
                     byte[] SerialData = new byte[1024];
@@ -147,7 +145,7 @@ namespace DigitalTools.DeviceConfig
                     {
                         // ReadLine blocks until a newline arrives, which is fine for the boot log
                         // but not for progress output.
-                        ReadData = Serial.ReadLine();
+                        ReadData = Port.ReadLine();
                         ReadData = ReadData.Replace("\r", "");
                         ReadData = ReadData.Replace("\n", "");
                         if (ReadData.Length > 1)
@@ -157,14 +155,15 @@ namespace DigitalTools.DeviceConfig
                     }
                     else
                     {
-                        size = Serial.Read(SerialData, 0, 1024);
+                        size = Port.Read(SerialData, 0, 1024);
 
                         //SerialData转长字符
                         if (size > 0)
                         {
-                            string SerialIn = System.Text.Encoding.Default.GetString(SerialData, 0, size);
+                            string SerialIn = PartLine + System.Text.Encoding.Default.GetString(SerialData, 0, size);
 
                             var Lines = SerialIn.Split('\n');
+                            PartLine = "";
                             for (int i = 0; i < Lines.Length; i++)
                             {
                                 // Progress output redraws itself with backspaces; these are
@@ -184,11 +183,18 @@ namespace DigitalTools.DeviceConfig
                                             OldLine1 = progress_data[j];
                                             OldLine1 = OldLine1.Replace("\r", "");
                                             OldLine1 = OldLine1.Replace("\n", "");
+                                            // The first percentage after a normal line starts a new
+                                            // row; the later ones redraw it.
+                                            if (OldLine == "")
+                                                AddLogMessage(OldLine1);
+                                            else
+                                                ModifyLogMessage(OldLine + OldLine1);
                                             OldLine += OldLine1;
-                                            ModifyLogMessage(OldLine);
                                         }
                                     }
                                 }
+                                else if (i == Lines.Length - 1)
+                                    PartLine = Lines[i];
                                 else
                                 {
                                     Lines[i] = Lines[i].Replace("\r", "");
@@ -214,7 +220,7 @@ namespace DigitalTools.DeviceConfig
                             // can take commands.
                             for (int i = 0; i < 25; i++)
                             {
-                                Serial.Write("\r\n");
+                                Port.Write("\r\n");
                                 Thread.Sleep(10);
                             }
                             OldLine = "";
@@ -231,7 +237,7 @@ namespace DigitalTools.DeviceConfig
                             // Set before the write so the next loop pass already reads in chunk
                             // mode.
                             UpgradeCmdSend = true;
-                            Serial.Write("setenv serverip " + MainWindow.LocalSelectIP + ";setenv ipaddr " + TftpClinet + ";estar;\r\n\r\n");
+                            Port.Write("setenv serverip " + MainWindow.LocalSelectIP + ";setenv ipaddr " + TftpClinet + ";estar;\r\n\r\n");
                             BurnStart = false;
                         }
                     }
@@ -253,9 +259,9 @@ namespace DigitalTools.DeviceConfig
             {
                 // The last chosen folder is remembered under the current user's
                 // SOFTWARE\FolderPath key; a missing key just leaves the default.
-                RegistryKey reg = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-                RegistryKey FolderPath = reg.OpenSubKey("FolderPath", true);
-                DefaultPath = FolderPath.GetValue("OpenFolderDir").ToString();
+                using (RegistryKey reg = Registry.CurrentUser.OpenSubKey("SOFTWARE", true))
+                using (RegistryKey FolderPath = reg.OpenSubKey("FolderPath", true))
+                    DefaultPath = FolderPath.GetValue("OpenFolderDir").ToString();
             }
             catch (Exception)
             { }
@@ -291,6 +297,7 @@ namespace DigitalTools.DeviceConfig
                         FolderPath.Close();
                         Registry.CurrentUser.Close();
                     }
+                    reg.Close();
                 }
                 catch (Exception)
                 { }
@@ -333,8 +340,9 @@ namespace DigitalTools.DeviceConfig
 
                 MessageBoxResult ShowRes1 = System.Windows.MessageBox.Show("Ready, please power up the equipment", "", MessageBoxButton.OK, MessageBoxImage.Question);
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBoxResult ShowRes2 = System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
             }
         }
 

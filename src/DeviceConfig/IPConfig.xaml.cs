@@ -95,7 +95,7 @@ namespace DigitalTools.DeviceConfig
                         Regex regex = new Regex(@"^\d+$");
                         if (regex.IsMatch(ip[i]))
                         {
-                            if (Convert.ToInt32(ip[i]) < 255)
+                            if (int.TryParse(ip[i], out int num) && num <= 255)
                                 res = true;
                             else
                             {
@@ -160,6 +160,8 @@ namespace DigitalTools.DeviceConfig
                 ErrStr += "Netmask invaild\n";
             if (!IsVaildIP(GateWay_TextBox.Text))
                 ErrStr += "Gateway invaild\n";
+            if (DNS_TextBox.Text != "" && !IsVaildIP(DNS_TextBox.Text))
+                ErrStr += "DNS invaild\n";
             if (ErrStr != "")
             {
                 MessageBox.Show(ErrStr);
@@ -200,6 +202,7 @@ namespace DigitalTools.DeviceConfig
             PostUpData.Add("IP", IP_TextBox.Text);
             PostUpData.Add("Netmask", Netmask_TextBox.Text);
             PostUpData.Add("Gateway", GateWay_TextBox.Text);
+            PostUpData.Add("DNS", DNS_TextBox.Text);
             if (DHCP_CheckBox.IsChecked == true)
                 PostUpData.Add("DHCP", "true");
             else

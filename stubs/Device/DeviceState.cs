@@ -72,7 +72,7 @@ class DeviceState
             Save();
         }
         Dictionary<string, string> info = new(Net);
-        info["DNS"] = Net["Gateway"];
+        info.TryAdd("DNS", Net["Gateway"]);
         return info;
     }
 }

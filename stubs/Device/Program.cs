@@ -216,7 +216,7 @@ public static class Program
                 break;
             case Orders.SetNetInfo:
                 var net = JsonSerializer.Deserialize<Dictionary<string, string>>(Frames.Text(payload, 0, out _));
-                foreach (string key in new[] { "IP", "Netmask", "Gateway", "DHCP" })
+                foreach (string key in new[] { "IP", "Netmask", "Gateway", "DNS", "DHCP" })
                     State.Net[key] = net[key];
                 State.Save();
                 Console.WriteLine($"network settings stored: {string.Join(", ", State.Net)}");
