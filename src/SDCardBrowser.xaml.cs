@@ -109,6 +109,9 @@ namespace DigitalTools
                     else
                         Member.FileType = 1;
                     Member.CompleteName = ParseFileName(FileList[i]);
+                    // 不足九项的行（如 total 行）没有文件名
+                    if (Member.CompleteName == null)
+                        continue;
                     string[] FileName = Member.CompleteName.ToString().Split('/');
                     Member.FileName = FileName.Last();
                     gFileList.Add(Member);
@@ -121,6 +124,7 @@ namespace DigitalTools
         }
         public string[] GetFilesDetailList(string ftpURI)
         {
+            WebResponse response = null;
             try
             {
                 StringBuilder result = new StringBuilder();
@@ -131,7 +135,7 @@ namespace DigitalTools
                 request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
                 request.KeepAlive = false;
                 request.UsePassive = false;
-                WebResponse response = request.GetResponse();
+                response = request.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
 
                 string line = reader.ReadLine();
@@ -154,6 +158,8 @@ namespace DigitalTools
             }
             catch (Exception ex)
             {
+                if (response != null)
+                    response.Close();
                 MessageBoxResult MsgboxResult = MessageBox.Show("Get list fail" + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                 return null;
             }
@@ -185,6 +191,8 @@ namespace DigitalTools
         {
             if (DownloadEnd)
                 return false;
+            FtpWebResponse response = null;
+            FileStream outputStream = null;
             try
             {
                 string onlyFileName = Path.GetFileName(fileName);
@@ -197,7 +205,7 @@ namespace DigitalTools
                 reqFTP.Credentials = new NetworkCredential(ftpUserID, ftpPassword);
                 reqFTP.Credentials = new NetworkCredential(ftpUserID, ftpPassword);
                 reqFTP.KeepAlive = false;
-                FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
+                response = (FtpWebResponse)reqFTP.GetResponse();
                 long fileTotalSize = GetFileSize(fileName);
                 Stream responseStream = response.GetResponseStream();
                 long cl = response.ContentLength;
@@ -207,14 +215,16 @@ namespace DigitalTools
                 byte[] buffer = new byte[bufferSize];
 
                 readCount = responseStream.Read(buffer, 0, bufferSize);
-                FileStream outputStream = new FileStream(newFileName, FileMode.Create);
+                outputStream = new FileStream(newFileName, FileMode.Create);
                 while (readCount > 0)
                 {
                     outputStream.Write(buffer, 0, readCount);
                     readCount = responseStream.Read(buffer, 0, bufferSize);
                     ReadSize++;
                     float value = ReadSize * 2048f / fileTotalSize;
-                    Progress.SetProgressBarValue((int)(value * 100));
+                    // 取不到大小时不更新进度
+                    if (fileTotalSize > 0)
+                        Progress.SetProgressBarValue((int)(value * 100));
 
                 }
                 responseStream.Close();
@@ -231,6 +241,11 @@ namespace DigitalTools
             }
             catch (Exception ex)
             {
+                if (outputStream != null)
+                    outputStream.Close();
+                if (response != null)
+                    response.Close();
+                MessageBoxResult MsgboxResult = MessageBox.Show("Download fail " + fileName + " " + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                 return false;
             }
         }
@@ -279,6 +294,8 @@ namespace DigitalTools
 
         public bool DeleteFile(string fileName)
         {
+            if (DeleteEnd)
+                return false;
             try
             {
                 string URI = ftpServerIP + "/" + fileName;
@@ -312,23 +329,29 @@ namespace DigitalTools
         }
         public bool DeleteFolder(string folderName)
         {
+            if (DeleteEnd)
+                return false;
             try
             {
                 string desFolder = ftpServerIP + "/" + folderName;
                 string[] FileList = GetFilesDetailList(desFolder);
                 if (FileList != null)
                 {
+                    bool Deleted = true;
                     for (int i = 0; i < FileList.Length; i++)
                     {
                         string FileName = ParseFileName(FileList[i]);
                         if (FileName != null)
                         {
                             if (FileList[i].ElementAt(0) == 'd')
-                                DeleteFolder(folderName + "/" + FileName);
+                                Deleted &= DeleteFolder(folderName + "/" + FileName);
                             else if (FileList[i].ElementAt(0) == '-')
-                                DeleteFile(folderName + "/" + FileName);
+                                Deleted &= DeleteFile(folderName + "/" + FileName);
                         }
                     }
+                    // 有删不掉的内容时文件夹不会变空，不再重新列出，否则会无限递归
+                    if (!Deleted)
+                        return false;
                     DeleteFolder(folderName);
                 }
                 else
@@ -382,7 +405,10 @@ namespace DigitalTools
                 if (gFileList[Index].FileType == 1)
                     DownloadFile(Path, RootPath + "/" + gFileList[Index].CompleteName);
                 else
-                    DownloadDir(Path, RootPath + "/" + gFileList[Index].CompleteName); });
+                    DownloadDir(Path, RootPath + "/" + gFileList[Index].CompleteName);
+                // 空文件夹（总数为 0）或有文件失败时不会在计数到总数时关闭，结束时在这里关闭进度窗口
+                if ((DownloadTotal == 0 || DownloadCnt != DownloadTotal) && !DownloadEnd)
+                    Progress.ProgressBarClose(); });
             DownloadThread.Start();
         }
         private void DeleteBegin(int Index)
@@ -392,6 +418,9 @@ namespace DigitalTools
                     DeleteFile(RootPath + "/" + gFileList[Index].CompleteName);
                 else
                     DeleteFolder(RootPath + "/" + gFileList[Index].CompleteName);
+                // 空文件夹（总数为 0）或有文件删除失败时不会在计数到总数时关闭，结束时在这里关闭进度窗口
+                if ((DeleteTotal == 0 || DeleteCnt != DeleteTotal) && !DeleteEnd)
+                    Progress.ProgressBarClose();
             });
             DeleteThread.Start();
         }
@@ -416,7 +445,7 @@ namespace DigitalTools
                 return;
             string PreFolder;
             if (RootAllPath.Length > 1)
-                PreFolder = RootPath.Replace("/" + RootAllPath.Last(),"");
+                PreFolder = RootPath.Substring(0, RootPath.LastIndexOf('/'));
             else
                 PreFolder = "";
             string[] PreFileDetails = GetFilesDetailList(ftpServerIP + "/" + PreFolder);
@@ -446,8 +475,8 @@ namespace DigitalTools
                 Progress.SetProgressBarValue(0);
                 Progress.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 Progress.SetProgressBarInfo(DownloadCnt.ToString() + "/" + DownloadTotal.ToString());
-                DownloadBegin(Index, folderBrowserDialog.SelectedPath);
                 DownloadEnd = false;
+                DownloadBegin(Index, folderBrowserDialog.SelectedPath);
                 Progress.ShowDialog();
 
                 if (DownloadThread.IsAlive)
@@ -475,8 +504,8 @@ namespace DigitalTools
             Progress.SetProgressBarValue(0);
             Progress.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Progress.SetProgressBarInfo(DeleteCnt.ToString() + "/" + DeleteTotal.ToString());
-            DeleteBegin(Index);
             DeleteEnd = false;
+            DeleteBegin(Index);
 
             Progress.ShowDialog();
 
