@@ -31,11 +31,11 @@ namespace DigitalTools
                 ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPAddress LocalHostIP;    // 本机 IP 地址
                 LocalHostIP = IPAddress.Parse("192.168.0.131".Split(':')[0]); // 本机 IP 地址
-                IPEndPoint ießIPEndPoint = new IPEndPoint(IPAddress.Any, port);
+                IPEndPoint ServerEndPoint = new IPEndPoint(IPAddress.Any, port);
                 Thread ServerThread;
                 try
                 {
-                    ServerSocket.Bind(ießIPEndPoint);  // 绑定IP地址：端口
+                    ServerSocket.Bind(ServerEndPoint);  // 绑定IP地址：端口
                 }
                 catch (Exception ex)
                 {
@@ -106,15 +106,14 @@ namespace DigitalTools
 
                     string IP = sokConnection.RemoteEndPoint.ToString();
 
-                    MySession info = new MySession();
-                    info.TcpSocket = sokConnection;
-                    MySession MyClient = info;
+                    MySession MyClient = new MySession();
+                    MyClient.TcpSocket = sokConnection;
                     MyClient.Flag_Receive = true;
                     UUIDListManage MyDevice = new UUIDListManage();
 
                     MyDevice.IP = ((IPEndPoint)sokConnection.RemoteEndPoint).Address.ToString();
                     MyDevice.MyEndPoint = sokConnection.RemoteEndPoint.ToString();
-                    MyDevice.BurnStatus = 4;
+                    MyDevice.BurnStatus = (byte)TEST_STATUS.ON_TESTING;
                     lock (dic_ClientSocket)
                         MainWindow.gDeviceListManage.Add(MyDevice);
 
@@ -149,7 +148,7 @@ namespace DigitalTools
                 return;
             switch (buf[2])
             {
-                case 9:
+                case (byte)EnumToolsOrder.ToolsBurnFirmwareStart:
                     CmdLength = (buf[3] << 8) | buf[4];
                     for (int k = 5; k < CmdLength + 5; k++)
                     {
@@ -184,7 +183,7 @@ namespace DigitalTools
                     }
                     MainWindow.RefreshList = true;
                     break;
-                case 10:
+                case (byte)EnumToolsOrder.ToolsBurnFirmwareEnd:
                     CmdLength = (buf[3] << 8) | buf[4];
                     for (int k = 5; k < CmdLength + 5; k++)
                     {
@@ -220,7 +219,7 @@ namespace DigitalTools
                         }
                     }
                     break;
-                case 11:
+                case (byte)EnumToolsOrder.ToolsConnectDevice:
                     CmdLength = (buf[3] << 8) | buf[4];
                     for (int k = 5; k < CmdLength + 5; k++)
                     {
@@ -296,7 +295,7 @@ namespace DigitalTools
 
                     }
                     break;
-                case 41:
+                case (byte)EnumToolsOrder.ToolsSkill:
                     string IP1 = tcpClient.GetIp();
                     Console.WriteLine(IP1);
                     for (i = 0; i < MainWindow.gDeviceListManage.Count; i++)
@@ -324,14 +323,14 @@ namespace DigitalTools
 
                     }
                     break;
-                case 34:
-                case 36:
-                case 54:
-                case 56:
-                case 58:
-                case 60:
-                case 62:
-                case 64:
+                case (byte)EnumToolsOrder.ToolsCustomerConfigFeedback:
+                case (byte)EnumToolsOrder.ToolsGetCustomerConfigFeedback:
+                case (byte)EnumToolsOrder.ToolsGetCardDataBaseFeedback:
+                case (byte)EnumToolsOrder.ToolsRegisterCardFeedback:
+                case (byte)EnumToolsOrder.ToolsDeleteCardFeedback:
+                case (byte)EnumToolsOrder.ToolsDownloadCardFeedback:
+                case (byte)EnumToolsOrder.ToolsGetNetInfoFeedback:
+                case (byte)EnumToolsOrder.ToolsSetNetInfoFeedback:
                     CustomerConfigEvent(buf[2], buf);
                     break;
                 default:
