@@ -69,7 +69,7 @@ namespace DigitalTools.DeviceConfig
         {
             //向设备发送获取数据的请求
             byte[] TmpBuf = new byte[sizeof(byte)];
-            gTcpClient.Send(53, TmpBuf, 1);
+            gTcpClient.Send((byte)EnumToolsOrder.ToolsGetCardDataBase, TmpBuf, 1);
         }
         /// <summary>
         /// The device's answers, on the connection's thread.
@@ -227,7 +227,7 @@ namespace DigitalTools.DeviceConfig
             SalveFile.Close();
 
             byte[] DelTmpBuf = new byte[sizeof(byte)];
-            gTcpClient.Send(57, DelTmpBuf, 1);
+            gTcpClient.Send((byte)EnumToolsOrder.ToolsDeleteCard, DelTmpBuf, 1);
 
             CardListView.SelectedIndex = -1;
 
@@ -345,7 +345,7 @@ namespace DigitalTools.DeviceConfig
                         File.Delete("DownloadCard.db");
                         File.Copy(str2, "DownloadCard.db");
                         byte[] DownTmpBuf = new byte[sizeof(byte)];
-                        gTcpClient.Send(59, DownTmpBuf, 1); 
+                        gTcpClient.Send((byte)EnumToolsOrder.ToolsDownloadCard, DownTmpBuf, 1);
                     }
                     else
                     {

@@ -45,7 +45,7 @@ namespace DigitalTools.DeviceConfig
             //json -> byte
             byte[] DownTmpBuf = new byte[service.Length + 1];
             Encoding.ASCII.GetBytes(service).CopyTo(DownTmpBuf, 0);
-            gTcpClient.Send(55, DownTmpBuf, DownTmpBuf.Length);
+            gTcpClient.Send((byte)EnumToolsOrder.ToolsRegisterCard, DownTmpBuf, DownTmpBuf.Length);
 
             CardNo_TextBox.Text = "";
             CardNo_TextBox.Focus();

@@ -221,9 +221,8 @@ namespace DigitalTools.DeviceConfig
             MainWindow.gCommucation.gTcpServer.CloseServer();
             Thread.Sleep(500);
 
-            // Throws if nobody subscribed to MainWindowEvent; 1 is the notification type the main
-            // window handles.
-            MainWindowEvent(1);
+            // Throws if nobody subscribed to MainWindowEvent.
+            MainWindowEvent((byte)DigitalTools.MainWindowEvent.REFLISH_DEVICE_LIST);
             Close();
         }
     }
