@@ -36,9 +36,9 @@ namespace DigitalTools
         {
             // Only the part before ':' is used. Binding to it sets which local interface the
             // packet leaves from.
-            System.Net.IPAddress random = System.Net.IPAddress.Parse(Address.Split(':')[0]);
+            System.Net.IPAddress LocalAddress = System.Net.IPAddress.Parse(Address.Split(':')[0]);
 
-            System.Net.IPEndPoint SendGroup = new System.Net.IPEndPoint(random, 13668);
+            System.Net.IPEndPoint SendGroup = new System.Net.IPEndPoint(LocalAddress, 13668);
             System.Net.Sockets.UdpClient udpSend = new System.Net.Sockets.UdpClient(SendGroup);
 
             // Length counts payload only; the 7 framing bytes are added here, so SendBuf must hold
@@ -51,21 +51,21 @@ namespace DigitalTools
         {
             System.Net.Sockets.UdpClient udpSend;
 
-            System.Net.Sockets.UdpClient udpSned2;
-            System.Net.IPAddress Broadcast = System.Net.IPAddress.Parse(Address.Split(':')[0]);
+            System.Net.Sockets.UdpClient udpSend2;
+            System.Net.IPAddress LocalAddress = System.Net.IPAddress.Parse(Address.Split(':')[0]);
 
-            System.Net.IPEndPoint SendGroup = new System.Net.IPEndPoint(Broadcast, 13666);
+            System.Net.IPEndPoint SendGroup = new System.Net.IPEndPoint(LocalAddress, 13666);
 
-            System.Net.IPEndPoint SendGroup2 = new System.Net.IPEndPoint(Broadcast, 13680);
+            System.Net.IPEndPoint SendGroup2 = new System.Net.IPEndPoint(LocalAddress, 13680);
             udpSend = new System.Net.Sockets.UdpClient(SendGroup);
-            udpSned2 = new System.Net.Sockets.UdpClient(SendGroup2);
+            udpSend2 = new System.Net.Sockets.UdpClient(SendGroup2);
 
             // The socket bound to port 13680 sends to the multicast group, and the one bound to
             // 13666 sends to the broadcast address.
-            udpSned2.Send(SendBuf, Length+7, multicastIP);
+            udpSend2.Send(SendBuf, Length+7, multicastIP);
             udpSend.Send(SendBuf, Length+7, BroadcastIP);
             udpSend.Close();
-            udpSned2.Close();
+            udpSend2.Close();
         }
         public int CheckDataIntegrity(byte[] DataBuf)
         {

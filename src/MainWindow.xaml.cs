@@ -96,7 +96,7 @@ namespace DigitalTools
         /// <summary>
         /// 刷新显示设备列表
         /// </summary>
-        public void Rresh_DeviceList()
+        public void Refresh_DeviceList()
         {
             Advance = 0;
             AnimationTimer.IsEnabled = true;
@@ -133,8 +133,8 @@ namespace DigitalTools
             s.Close();
            DeviceType = new string[TypeCnt];
             for(int i=0;i<TypeCnt;i++) DeviceType[i]=type[i];
-            DevciceType_Combox.ItemsSource = DeviceType;
-            DevciceType_Combox.SelectedIndex = 0;
+            DeviceType_Combox.ItemsSource = DeviceType;
+            DeviceType_Combox.SelectedIndex = 0;
 
             BaseTimer = new DispatcherTimer();
             BaseTimer.Interval = TimeSpan.FromMilliseconds(4000.0);
@@ -330,7 +330,7 @@ namespace DigitalTools
                     }
 
                     if (DevicePrefix.Length > 3)
-                        DevciceType_Combox.Text= DevicePrefix;
+                        DeviceType_Combox.Text= DevicePrefix;
                     s2.Close();
                     if (gTFTPServer.Active==false)
                     {
@@ -389,28 +389,28 @@ namespace DigitalTools
             if (Uboot_check.IsChecked == false && Kernel_check.IsChecked == false && rootfs_check.IsChecked == false && app_check.IsChecked == false && KeyUpgradeFlag==false) str = "config file error";
             if (Uboot_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Uboot.bin") == false)
-                    str += "cannot find"+FirmwarePath + "\\" + DevciceType_Combox.Text + "_Uboot.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Uboot.bin") == false)
+                    str += "cannot find"+FirmwarePath + "\\" + DeviceType_Combox.Text + "_Uboot.bin\n";
             }
             if (Kernel_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Kernel.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_Kernel.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Kernel.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_Kernel.bin\n";
             }
             if (rootfs_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_rootfs.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_rootfs.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_rootfs.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_rootfs.bin\n";
             }
             if (app_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_APP.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_APP.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_APP.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_APP.bin\n";
             }
             if (KeyUpgradeFlag == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Key.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_Key.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Key.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_Key.bin\n";
             }
             if (str == null)
             {
@@ -460,7 +460,7 @@ namespace DigitalTools
             gCommucation.gTcpServer.CloseServer();
             gDeviceListManage.Clear();
 
-            Rresh_DeviceList();
+            Refresh_DeviceList();
 
             local_ip.CopyTo(tmpbuf, 0);
             tmpbuf[num + 1] = 0;
@@ -501,28 +501,28 @@ namespace DigitalTools
             if (Uboot_check.IsChecked == false && Kernel_check.IsChecked == false && rootfs_check.IsChecked == false && app_check.IsChecked == false && KeyUpgradeFlag==false) str = "config file error";
             if (Uboot_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Uboot.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_Uboot.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Uboot.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_Uboot.bin\n";
             }
             if (Kernel_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Kernel.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_Kernel.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Kernel.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_Kernel.bin\n";
             }
             if (rootfs_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_rootfs.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_rootfs.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_rootfs.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_rootfs.bin\n";
             }
             if (app_check.IsChecked == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_APP.bin") == false)
-                    str += "cannot find" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_APP.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_APP.bin") == false)
+                    str += "cannot find" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_APP.bin\n";
             }
             if (KeyUpgradeFlag == true)
             {
-                if (System.IO.File.Exists(FirmwarePath + "\\" + DevciceType_Combox.Text + "_Key.bin") == false)
-                    str += "未发现" + FirmwarePath + "\\" + DevciceType_Combox.Text + "_Key.bin\n";
+                if (System.IO.File.Exists(FirmwarePath + "\\" + DeviceType_Combox.Text + "_Key.bin") == false)
+                    str += "未发现" + FirmwarePath + "\\" + DeviceType_Combox.Text + "_Key.bin\n";
             }
 
             if (str == null)

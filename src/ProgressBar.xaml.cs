@@ -32,9 +32,9 @@ namespace DigitalTools
         }
         public void SetProgressBarInfo(string Info)
         {
-            this.Progress_Lable.Dispatcher.Invoke(new Action(delegate
+            this.Progress_Label.Dispatcher.Invoke(new Action(delegate
             {
-                this.Progress_Lable.Content = Info;
+                this.Progress_Label.Content = Info;
             }));
         }
         public void ProgressBarClose()

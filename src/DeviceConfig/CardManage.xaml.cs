@@ -213,18 +213,18 @@ namespace DigitalTools.DeviceConfig
             if (messageBoxResult == MessageBoxResult.No) return;
 
             //DeLList
-            FileStream SalveFile;
+            FileStream DelCardFile;
 
-            if (File.Exists("DelCardList")) SalveFile = File.Open("DelCardList", FileMode.Truncate);
-            else SalveFile = File.OpenWrite("DelCardList");
+            if (File.Exists("DelCardList")) DelCardFile = File.Open("DelCardList", FileMode.Truncate);
+            else DelCardFile = File.OpenWrite("DelCardList");
 
             //服务端选中删除卡发送给设备确认删除
             for (int i = 0; i < CardListView.SelectedItems.Count; i++)
             {
                 CardInfo item = (CardInfo)CardListView.SelectedItems[i];
-                SalveFile.Write(BitConverter.GetBytes(Convert.ToUInt32(item.CardNo)), 0, 4);  //卡号
+                DelCardFile.Write(BitConverter.GetBytes(Convert.ToUInt32(item.CardNo)), 0, 4);  //卡号
             }
-            SalveFile.Close();
+            DelCardFile.Close();
 
             byte[] DelTmpBuf = new byte[sizeof(byte)];
             gTcpClient.Send((byte)EnumToolsOrder.ToolsDeleteCard, DelTmpBuf, 1);

@@ -128,8 +128,8 @@ namespace DigitalTools.DeviceConfig
 
         private void ReadPort()
         {
-            string OldLine = "";
-            string OldLine1 = "";
+            string ProgressRow = "";
+            string ProgressToken = "";
             // 用打开时的端口，关闭后再打开的新端口由新的线程读取
             SerialPort Port = Serial;
             // 块模式下一次读到的最后一段还没有换行，留到下次读取时接上
@@ -178,18 +178,18 @@ namespace DigitalTools.DeviceConfig
                                         progress_data[j] = progress_data[j].Replace(" ", "");
                                         // A token repeating the previous one is skipped so the row
                                         // only grows when the value changes.
-                                        if (OldLine1 != progress_data[j] && progress_data[j].Contains("%") && progress_data[j].Length > 1)
+                                        if (ProgressToken != progress_data[j] && progress_data[j].Contains("%") && progress_data[j].Length > 1)
                                         {
-                                            OldLine1 = progress_data[j];
-                                            OldLine1 = OldLine1.Replace("\r", "");
-                                            OldLine1 = OldLine1.Replace("\n", "");
+                                            ProgressToken = progress_data[j];
+                                            ProgressToken = ProgressToken.Replace("\r", "");
+                                            ProgressToken = ProgressToken.Replace("\n", "");
                                             // The first percentage after a normal line starts a new
                                             // row; the later ones redraw it.
-                                            if (OldLine == "")
-                                                AddLogMessage(OldLine1);
+                                            if (ProgressRow == "")
+                                                AddLogMessage(ProgressToken);
                                             else
-                                                ModifyLogMessage(OldLine + OldLine1);
-                                            OldLine += OldLine1;
+                                                ModifyLogMessage(ProgressRow + ProgressToken);
+                                            ProgressRow += ProgressToken;
                                         }
                                     }
                                 }
@@ -204,7 +204,7 @@ namespace DigitalTools.DeviceConfig
                                         AddLogMessage(Lines[i]);
                                         // A normal line ends the progress row, so the next
                                         // percentage starts a new one.
-                                        OldLine = "";
+                                        ProgressRow = "";
                                     }
                                 }
                             }
@@ -223,21 +223,21 @@ namespace DigitalTools.DeviceConfig
                                 Port.Write("\r\n");
                                 Thread.Sleep(10);
                             }
-                            OldLine = "";
+                            ProgressRow = "";
 
                             // Waits for the bootloader to settle before the command is sent.
                             Thread.Sleep(4000);
                             var IpSplit = MainWindow.LocalSelectIP.Split('.');
-                            string TftpClinet = "";
+                            string TftpClientIP = "";
                             for (int i = 0; i < (IpSplit.Count() - 1); i++)
                             {
-                                TftpClinet = TftpClinet + IpSplit[i] + ".";
+                                TftpClientIP = TftpClientIP + IpSplit[i] + ".";
                             }
-                            TftpClinet = TftpClinet + "235";
+                            TftpClientIP = TftpClientIP + "235";
                             // Set before the write so the next loop pass already reads in chunk
                             // mode.
                             UpgradeCmdSend = true;
-                            Port.Write("setenv serverip " + MainWindow.LocalSelectIP + ";setenv ipaddr " + TftpClinet + ";estar;\r\n\r\n");
+                            Port.Write("setenv serverip " + MainWindow.LocalSelectIP + ";setenv ipaddr " + TftpClientIP + ";estar;\r\n\r\n");
                             BurnStart = false;
                         }
                     }

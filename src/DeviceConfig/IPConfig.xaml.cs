@@ -76,7 +76,7 @@ namespace DigitalTools.DeviceConfig
             }
         }
 
-        bool IsVaildIP(string IP)
+        bool IsValidIP(string IP)
         {
             bool res = false;
             if (IP.Contains("."))
@@ -118,17 +118,17 @@ namespace DigitalTools.DeviceConfig
             return res;
         }
 
-        public bool IsVaildMask(string mask)
+        public bool IsValidMask(string mask)
         {
             var nums = mask.Split('.');
             if (nums.Length != 4) return false;
-            bool isVaild = false;
+            bool isValid = false;
             for (int i = 0; i < nums.Length; i++)
             {
                 if (!int.TryParse(nums[i], out int num)) return false;
                 if (num < 0 || num > 255) return false;
                 // Once a zero bit has been seen, every later octet must be exactly 0.
-                if (isVaild)
+                if (isValid)
                 {
                     if (num != 0) return false;
                     continue;
@@ -139,11 +139,11 @@ namespace DigitalTools.DeviceConfig
                 {
                     if ((num >> j & 1) == 0)
                     {
-                        isVaild = true;
+                        isValid = true;
                     }
                     else
                     {
-                        if (isVaild) return false;
+                        if (isValid) return false;
                     }
                 }
             }
@@ -154,13 +154,13 @@ namespace DigitalTools.DeviceConfig
         {
             string ErrStr = "";
 
-            if (!IsVaildIP(IP_TextBox.Text))
+            if (!IsValidIP(IP_TextBox.Text))
                 ErrStr += "IP invaild\n";
-            if (!IsVaildMask(Netmask_TextBox.Text))
+            if (!IsValidMask(Netmask_TextBox.Text))
                 ErrStr += "Netmask invaild\n";
-            if (!IsVaildIP(GateWay_TextBox.Text))
+            if (!IsValidIP(GateWay_TextBox.Text))
                 ErrStr += "Gateway invaild\n";
-            if (DNS_TextBox.Text != "" && !IsVaildIP(DNS_TextBox.Text))
+            if (DNS_TextBox.Text != "" && !IsValidIP(DNS_TextBox.Text))
                 ErrStr += "DNS invaild\n";
             if (ErrStr != "")
             {
