@@ -147,7 +147,6 @@ namespace DigitalTools
             for (int i = 0;
                 i < addresses.AddressList.Count(); i++)
             {
-                IPAddress address = addresses.AddressList[i];
                 LocalIPCnt++;
             }
             LocalIP = new string[LocalIPCnt + 1];
@@ -180,7 +179,7 @@ namespace DigitalTools
             int i;
             if (DataBuf == null || DataBuf.Length < 5)
                 return -1;
-            int Dataleng = ((int)DataBuf[3]) << 8 | ((int)DataBuf[4]);
+            int Dataleng = DataBuf[3] << 8 | DataBuf[4];
             int CheckSum = 0;
             if (DataBuf.Length < Dataleng + 6)
                 return -1;
@@ -216,7 +215,7 @@ namespace DigitalTools
                 temp[5 + i] = DataBuf[i];
 
             temp[4 + Length + 1] = XORVerification(temp, 5 + Length);
-            temp[4 + Length + 2] = (byte)(0x03);
+            temp[4 + Length + 2] = 0x03;
 
             gCommucation.SendByGroup(LocalSelectIP, temp, Length);
         }
@@ -237,7 +236,7 @@ namespace DigitalTools
                 temp[5 + i] = DataBuf[i];
 
             temp[4 + Length + 1] = XORVerification(temp, 5 + Length);
-            temp[4 + Length + 2] = (byte)(0x03);
+            temp[4 + Length + 2] = 0x03;
             gCommucation.SendByUDP(LocalSelectIP, temp, Length,mIPEndPoint);
         }
 
@@ -272,7 +271,7 @@ namespace DigitalTools
 
             if (gTFTPServer.ActiveTransfers != 0)
             {
-                MessageBoxResult result = MessageBox.Show("There is a device downloading firmware. Please wait", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show("There is a device downloading firmware. Please wait", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
             }
             else
             {
@@ -287,13 +286,12 @@ namespace DigitalTools
                     app_check.IsChecked = false;
                     key_check.IsChecked = false;
                     KeyUpgradeFlag = false;
-                    path = OFD.FileName.ToString();
+                    path = OFD.FileName;
                     Path = path;
                     filename = path.Substring(path.LastIndexOf("\\") + 1);
                     rootpath = path.Substring(0, path.LastIndexOf("\\"));
                     FirmwarePath = rootpath;
-                    fullpath = filename;
-                    fullpath = rootpath + "\\" + fullpath;
+                    fullpath = rootpath + "\\" + filename;
                     string[] strlist = filename.Split("_".ToCharArray());
                     if (strlist.Length > 1)
                     {
@@ -336,7 +334,7 @@ namespace DigitalTools
                     {
                         if (PortHelper.PortInUse(69) == true)
                         {
-                            MessageBoxResult result1 = MessageBox.Show("Port 69 is occupied", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                            MessageBox.Show("Port 69 is occupied", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                             app_check.IsChecked = false;
                             rootfs_check.IsChecked = false;
                             Kernel_check.IsChecked = false;
@@ -357,7 +355,7 @@ namespace DigitalTools
                         Thread.Sleep(500);
                         if (PortHelper.PortInUse(69) == true)
                         {
-                            MessageBoxResult result1 = MessageBox.Show("Port 69 is occupied", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                            MessageBox.Show("Port 69 is occupied", "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                             app_check.IsChecked = false;
                             rootfs_check.IsChecked = false;
                             Kernel_check.IsChecked = false;
@@ -437,7 +435,7 @@ namespace DigitalTools
             }
             else
             {
-                MessageBoxResult result = MessageBox.Show(str, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show(str, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
             }
         }
 
@@ -542,7 +540,7 @@ namespace DigitalTools
             }
             else
             {
-                MessageBoxResult result = MessageBox.Show(str, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show(str, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
             }
         }
 
@@ -615,7 +613,7 @@ namespace DigitalTools
             if (DeviceList.SelectedIndex != -1)
             {
                 int cnt = DeviceList.SelectedIndex;
-                MySession session = new MySession();
+                MySession session;
                 gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[cnt].MyEndPoint, out session);
                 if (session != null)
                 {
@@ -652,7 +650,7 @@ namespace DigitalTools
             if (DeviceList.SelectedIndex != -1)
             {
                 int cnt = DeviceList.SelectedIndex;
-                MySession session = new MySession();
+                MySession session;
                 gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[cnt].MyEndPoint, out session);
                 if (session != null)
                 {
@@ -682,7 +680,7 @@ namespace DigitalTools
             if (DeviceList.SelectedIndex != -1)
             {
                 int cnt = DeviceList.SelectedIndex;
-                MySession session = new MySession();
+                MySession session;
                 gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[cnt].MyEndPoint, out session);
                 if (session != null)
                 {
@@ -700,7 +698,7 @@ namespace DigitalTools
             if (DeviceList.SelectedIndex != -1)
             {
                 int cnt = DeviceList.SelectedIndex;
-                MySession session = new MySession();
+                MySession session;
                 gCommucation.gTcpServer.dic_ClientSocket.TryGetValue(gDeviceListManage[cnt].MyEndPoint, out session);
                 if (session != null)
                 {

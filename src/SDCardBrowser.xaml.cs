@@ -112,7 +112,7 @@ namespace DigitalTools
                     // 不足九项的行（如 total 行）没有文件名
                     if (Member.CompleteName == null)
                         continue;
-                    string[] FileName = Member.CompleteName.ToString().Split('/');
+                    string[] FileName = Member.CompleteName.Split('/');
                     Member.FileName = FileName.Last();
                     gFileList.Add(Member);
 
@@ -160,7 +160,7 @@ namespace DigitalTools
             {
                 if (response != null)
                     response.Close();
-                MessageBoxResult MsgboxResult = MessageBox.Show("Get list fail" + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show("Get list fail" + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                 return null;
             }
         }
@@ -182,7 +182,7 @@ namespace DigitalTools
             }
             catch (Exception ex)
             {
-                MessageBoxResult MsgboxResult = MessageBox.Show("Get size fail" + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show("Get size fail" + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
             }
             return fileSize;
         }
@@ -203,12 +203,10 @@ namespace DigitalTools
                 reqFTP = (FtpWebRequest)WebRequest.Create(new Uri(URI));
                 reqFTP.UseBinary = true;
                 reqFTP.Credentials = new NetworkCredential(ftpUserID, ftpPassword);
-                reqFTP.Credentials = new NetworkCredential(ftpUserID, ftpPassword);
                 reqFTP.KeepAlive = false;
                 response = (FtpWebResponse)reqFTP.GetResponse();
                 long fileTotalSize = GetFileSize(fileName);
                 Stream responseStream = response.GetResponseStream();
-                long cl = response.ContentLength;
                 int bufferSize = 2048;
                 int readCount;
                 int ReadSize = 0;
@@ -221,7 +219,7 @@ namespace DigitalTools
                     outputStream.Write(buffer, 0, readCount);
                     readCount = responseStream.Read(buffer, 0, bufferSize);
                     ReadSize++;
-                    float value = ReadSize * 2048f / fileTotalSize;
+                    float value = ReadSize * (float)bufferSize / fileTotalSize;
                     // 取不到大小时不更新进度
                     if (fileTotalSize > 0)
                         Progress.SetProgressBarValue((int)(value * 100));
@@ -245,7 +243,7 @@ namespace DigitalTools
                     outputStream.Close();
                 if (response != null)
                     response.Close();
-                MessageBoxResult MsgboxResult = MessageBox.Show("Download fail " + fileName + " " + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
+                MessageBox.Show("Download fail " + fileName + " " + ex.Message, "Warn", MessageBoxButton.OK, MessageBoxImage.Question);
                 return false;
             }
         }
@@ -306,7 +304,6 @@ namespace DigitalTools
 
                 string result = String.Empty;
                 FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
-                long size = response.ContentLength;
                 Stream datastream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(datastream);
                 result = sr.ReadToEnd();
@@ -362,7 +359,6 @@ namespace DigitalTools
                     reqFtp.Method = WebRequestMethods.Ftp.RemoveDirectory;
                     string result = String.Empty;
                     FtpWebResponse response = (FtpWebResponse)reqFtp.GetResponse();
-                    long size = response.ContentLength;
                     Stream datastream = response.GetResponseStream();
                     StreamReader sr = new StreamReader(datastream);
                     result = sr.ReadToEnd();

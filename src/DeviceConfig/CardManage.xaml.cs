@@ -249,15 +249,13 @@ namespace DigitalTools.DeviceConfig
 
                 if (sfd.ShowDialog() == true)
                 {
-                    str = sfd.FileName.ToString();
+                    str = sfd.FileName;
 
                     str1 = str.Substring(str.LastIndexOf("\\") + 1);//save filename  
 
                     str3 = str.Substring(0, str.LastIndexOf("\\"));//save path
 
-                    str2 = str1; //save filenameWithSuffix
-
-                    str2 = str3 + "\\" + str2;//save path
+                    str2 = str3 + "\\" + str1;//save path
 
                     System.IO.File.Delete(str2);
                     System.IO.File.Copy(DeviceCardDBString, str2);
@@ -319,15 +317,13 @@ namespace DigitalTools.DeviceConfig
 
                 if (sfd.ShowDialog() == true)
                 {
-                    str = sfd.FileName.ToString();
+                    str = sfd.FileName;
 
                     str1 = str.Substring(str.LastIndexOf("\\") + 1);//save filename  
 
                     str3 = str.Substring(0, str.LastIndexOf("\\"));//save path
 
-                    str2 = str1; //save filenameWithSuffix
-
-                    str2 = str3 + "\\" + str2;//save path
+                    str2 = str3 + "\\" + str1;//save path
 
                     if (m_dbConnection != null)
                     {

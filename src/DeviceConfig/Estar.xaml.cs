@@ -78,7 +78,7 @@ namespace DigitalTools.DeviceConfig
                 {
                     // 没打开的端口不保留，下次点击重新打开
                     Serial = null;
-                    MessageBoxResult result = System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
+                    System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                 }
             }
             else
@@ -93,7 +93,7 @@ namespace DigitalTools.DeviceConfig
                 }
                 catch (Exception ex)
                 {
-                    MessageBoxResult result = System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
+                    System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                 }
             }
         }
@@ -311,7 +311,7 @@ namespace DigitalTools.DeviceConfig
             {
                 if (Serial == null || !Serial.IsOpen)
                 {
-                    MessageBoxResult ShowRes11 = System.Windows.MessageBox.Show("Please open the serial port", "提示", MessageBoxButton.OK, MessageBoxImage.Question);
+                    System.Windows.MessageBox.Show("Please open the serial port", "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                     return;
                 }
 
@@ -324,7 +324,7 @@ namespace DigitalTools.DeviceConfig
                 //检查是否端口被占用
                 if (PortHelper.PortInUse(69))
                 {
-                    MessageBoxResult ShowRes = System.Windows.MessageBox.Show("Port 69 occupied", "提示", MessageBoxButton.OK, MessageBoxImage.Question);
+                    System.Windows.MessageBox.Show("Port 69 occupied", "提示", MessageBoxButton.OK, MessageBoxImage.Question);
                     return;
                 }
 
@@ -338,11 +338,11 @@ namespace DigitalTools.DeviceConfig
                 BurnStart = true;
                 UpgradeCmdSend = false;
 
-                MessageBoxResult ShowRes1 = System.Windows.MessageBox.Show("Ready, please power up the equipment", "", MessageBoxButton.OK, MessageBoxImage.Question);
+                System.Windows.MessageBox.Show("Ready, please power up the equipment", "", MessageBoxButton.OK, MessageBoxImage.Question);
             }
             catch (Exception ex)
             {
-                MessageBoxResult ShowRes2 = System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
+                System.Windows.MessageBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Question);
             }
         }
 
