@@ -337,9 +337,9 @@ namespace DigitalTools
                     break;
             }
         }
-        private void ReceiveData(object sokConnectionparn)
+        private void ReceiveData(object session)
         {
-            MySession socketWrapper = sokConnectionparn as MySession;
+            MySession socketWrapper = session as MySession;
             Socket sokClient = socketWrapper.TcpSocket;
             // 一次接收可能只有半帧或含多帧，尚未成帧的字节留待下次接收
             List<byte> Pending = new List<byte>();
