@@ -349,14 +349,10 @@ namespace DigitalTools.DeviceConfig
         private void Clear_Button_Click(object sender, RoutedEventArgs e)
         {
             // Clearing is marshalled to the dispatcher like the other log changes.
-            ThreadPool.QueueUserWorkItem(i =>
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(delegate
             {
-                SynchronizationContext.SetSynchronizationContext(new System.Windows.Threading.DispatcherSynchronizationContext(System.Windows.Application.Current.Dispatcher));
-                SynchronizationContext.Current.Post(pl =>
-                {
-                    EstarViewModel.gMessageList.Clear();
-                }, null);
-            });
+                EstarViewModel.gMessageList.Clear();
+            }));
         }
     }
 
